@@ -64,6 +64,10 @@ namespace DalsaTra.Options
         public string CallbackPath { get; set; } = "/callback-instagram";
 
         public List<string> ExtraScopes { get; set; } = new List<string>();
+
+        public string ApiBaseUrl { get; set; } = "https://api.instagram.com";
+
+        public string GraphBaseUrl { get; set; } = "https://graph.instagram.com";
     }
 }
 
@@ -207,13 +211,13 @@ namespace DalsaTra.Extensions
                     oauthOptions.ClientId = options.ClientId;
                     oauthOptions.ClientSecret = options.ClientSecret;
                     oauthOptions.CallbackPath = options.CallbackPath;
-                    oauthOptions.AuthorizationEndpoint = "https://api.instagram.com/oauth/authorize";
-                    oauthOptions.TokenEndpoint = "https://api.instagram.com/oauth/access_token";
+                    oauthOptions.AuthorizationEndpoint = $"{options.ApiBaseUrl}/oauth/authorize";
+                    oauthOptions.TokenEndpoint = $"{options.ApiBaseUrl}/oauth/access_token";
 
                     oauthOptions.ClaimsIssuer = DalsaTraSettings.AuthenticationScheme;
 
                     // User details endpoint
-                    oauthOptions.UserInformationEndpoint = "https://graph.instagram.com/v21.0/me";
+                    oauthOptions.UserInformationEndpoint = $"{options.GraphBaseUrl}/v21.0/me";
 
                     oauthOptions.Scope.Add("instagram_business_basic");
 
@@ -283,10 +287,16 @@ namespace DalsaTra.Components
 
         private IMemoryCache _cache;
 
-        public InstagramAccountClient(InstagramTokenManager tokenManager, IMemoryCache cache)
+        private readonly InstagramOptions _instagramOptions;
+
+        public InstagramAccountClient(
+            InstagramTokenManager tokenManager,
+            IMemoryCache cache,
+            IOptions<InstagramOptions> instagramOptions)
         {
             _tokenManager = tokenManager;
             _cache = cache;
+            _instagramOptions = instagramOptions.Value;
         }
 
         public async Task<List<InstagramPost>> GetLatestPostsAsync(int count, TimeSpan? cacheDuration = null)
@@ -314,7 +324,7 @@ namespace DalsaTra.Components
                 throw new InstagramConnectException("No instagram token found.");
             }
 
-            var url = $"https://graph.instagram.com/me/media?fields=id,caption,media_type,media_url,permalink,timestamp&access_token={token.Token}&limit={count}";
+            var url = $"{_instagramOptions.GraphBaseUrl}/me/media?fields=id,caption,media_type,media_url,permalink,timestamp&access_token={token.Token}&limit={count}";
 
             using var httpClient = new HttpClient();
             try
@@ -351,7 +361,7 @@ namespace DalsaTra.Components
                 throw new InstagramConnectException("No instagram token found.");
             }
 
-            var url = $"https://graph.instagram.com/me?fields=id,username,media_count&access_token={token.Token}";
+            var url = $"{_instagramOptions.GraphBaseUrl}/me?fields=id,username,media_count&access_token={token.Token}";
 
             try
             {
@@ -495,7 +505,7 @@ namespace DalsaTra.Components
         private async Task<InstagramToken?> ExchangeShortLivedTokenForLongLivedToken(string shortLivedToken)
         {
             var url =
-                $"https://graph.instagram.com/access_token?grant_type=ig_exchange_token&client_secret={_instagramOptions.ClientSecret}&access_token={shortLivedToken}";
+                $"{_instagramOptions.GraphBaseUrl}/access_token?grant_type=ig_exchange_token&client_secret={_instagramOptions.ClientSecret}&access_token={shortLivedToken}";
 
             var response = await _httpClient.GetStringAsync(url);
 
@@ -512,7 +522,7 @@ namespace DalsaTra.Components
         private async Task<InstagramToken?> RefreshLongLivedToken(string longLivedToken)
         {
             var url =
-                $"https://graph.instagram.com/refresh_access_token?grant_type=ig_refresh_token&access_token={longLivedToken}";
+                $"{_instagramOptions.GraphBaseUrl}/refresh_access_token?grant_type=ig_refresh_token&access_token={longLivedToken}";
 
             var response = await _httpClient.GetStringAsync(url);
 
