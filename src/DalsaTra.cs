@@ -342,7 +342,7 @@ namespace DalsaTra.Components
                 // Store the posts in the cache
                 _cache.Set(cacheKey, posts, cacheOptions);
 
-                return posts;
+                return posts ?? new List<InstagramPost>();
             }
             catch (HttpRequestException e)
             {
@@ -557,7 +557,7 @@ namespace DalsaTra.Components
             {
                 await RefreshToken();
             }
-            catch (InstagramConnectException)
+            catch (Exception e) when (e is InstagramConnectException or HttpRequestException)
             {
                 return null;
             }
